@@ -1,0 +1,13 @@
+/*
+ * Declares a module-level attribute holding one integer version, placed in
+ * System.Runtime.CompilerServices.
+ */
+namespace System.Runtime.CompilerServices;
+
+[AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+internal sealed class RefSafetyRulesAttribute : Attribute
+{
+    public readonly int Version;
+
+    public RefSafetyRulesAttribute(int version) => Version = version;
+}
