@@ -15,6 +15,8 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PinballSnow), "PinballSnow", "1.0.0", "BrameRen")]
+
 public sealed class PinballSnow : MelonMod
 {
     private const string PlatePath = "---Ride---/Flipper/Ride/Flipper/HubArm/Platte_LOD0";

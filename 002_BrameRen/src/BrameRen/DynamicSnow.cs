@@ -321,7 +321,8 @@ namespace BrameRen
         private bool _haveFloor;
         private bool _groundHeightMode;
         internal string FogSource => _fogSource;
-        internal Material PowderMaterial => _assets.PowderMaterial;
+        private Material? _gameFog;
+        internal Material PowderMaterial => _gameFog != null ? _gameFog : _assets.PowderMaterial;
         internal int ActiveFlakes => _fall == null ? 0 : _fall.particleCount;
         internal bool GroundHeightMode => _groundHeightMode;
         internal VisualEffects(SnowAssets assets, SnowSettings settings) { _assets = assets; _settings = settings; }
@@ -334,6 +335,7 @@ namespace BrameRen
         {
             if (!_assets.Ready) return;
             _fogSource = "DynamicSnow HDRP-Pulvermaterial";
+            if (_settings.PreferGameFog) _gameFog = GameFogMaterial.TryCreate(out _fogSource);
             _root = new GameObject("[DynamicSnow] Ground-Reaching SoftFlakes");
             // Clears any particles before configuring, so the system starts empty.
             _fall = _root.AddComponent<ParticleSystem>(); _fall.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -458,6 +460,6 @@ namespace BrameRen
         /// Destroying the root also removes its particle system; nulling _fall makes Update and
         /// StopSnowfall return early.
         /// </summary>
-        internal void Dispose() { if (_root != null) UnityEngine.Object.Destroy(_root); _root = null; _fall = null; }
+        internal void Dispose() { if (_root != null) UnityEngine.Object.Destroy(_root); if (_gameFog != null) UnityEngine.Object.Destroy(_gameFog); _root = null; _fall = null; _gameFog = null; }
     }
 }

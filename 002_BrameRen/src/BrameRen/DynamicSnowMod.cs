@@ -18,6 +18,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object=UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(BrameRen.DynamicSnowMod), "DynamicSnow", "0.5.7", "BrameRen")]
+
 namespace BrameRen {
     /// <summary>
     /// The helper objects exist only between a successful InitializeIfNeeded and the next Cleanup;
