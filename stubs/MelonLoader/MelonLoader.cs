@@ -78,8 +78,6 @@ namespace MelonLoader
     {
         private static readonly List<(MelonMod Mod, MelonInfoAttribute Info)> s_mods = new();
 
-        public static IReadOnlyList<MelonMod> Mods => s_mods.Select(m => m.Mod).ToList();
-
         internal static string NameOf(Assembly assembly) => assembly.GetCustomAttribute<MelonInfoAttribute>().Name;
 
         /// <summary>Loads every assembly of the folder before any mod starts, then starts each MelonInfo type.</summary>

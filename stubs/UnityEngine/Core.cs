@@ -51,7 +51,6 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => o != null;
-        public override string ToString() => name + " (" + GetType().Name + ")";
     }
 
     public sealed class GameObject : Object
@@ -65,8 +64,6 @@ namespace UnityEngine
             scene = SceneManager.Active;
             Components.Add(new Transform { GameObjectInternal = this });
         }
-
-        public GameObject() : this("New Game Object") { }
 
         public Scene scene { get; internal set; }
         public string tag { get; set; } = "Untagged";
@@ -195,11 +192,6 @@ namespace UnityEngine
             if (worldPositionStays) { position = p; rotation = r; }
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
-
         /// <summary>Finds a child by name, or a descendant by a relative path such as "a/b".</summary>
         public Transform Find(string path)
         {
@@ -250,7 +242,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int Handle;
-        public string name { get; internal set; }
         public bool IsValid() => Handle != 0;
     }
 
@@ -264,9 +255,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (var go in Object.Live.Values.OfType<GameObject>().ToArray())
                 if (go.scene.Handle == Active.Handle && go.transform.parent is null) Object.Destroy(go);
-            Active = new Scene { Handle = ++s_nextHandle, name = sceneName };
+            Active = new Scene { Handle = ++s_nextHandle };
         }
-
-        public static Scene GetActiveScene() => Active;
     }
 }

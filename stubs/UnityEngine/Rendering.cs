@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public sealed class Shader : Object
     {
-        public bool isSupported { get; internal set; } = true;
+        public bool isSupported => true;
 
         /// <summary>Gives a supported shader of that name, as the engine does for a shader it holds.</summary>
         public static Shader Find(string name) => new() { name = name };
