@@ -67,9 +67,7 @@ namespace MelonLoader
         {
             private readonly string _name;
             public Instance(string name) { _name = name; }
-            public void Msg(string text) => Write(_name, null, text);
             public void Warning(string text) => Write(_name, "WARNING", text);
-            public void Error(string text) => Write(_name, "ERROR", text);
         }
     }
 
