@@ -25,14 +25,20 @@ public class MenuAndSnowTests
     }
 
     [Fact]
-    public void Job11_Hotkeys_EachCtrlAltKeyActs()
+    public void Job11_Hotkeys_EachCtrlAltKeyActs_SnowfallAndMeltingAlsoSwitchBackOutsideThePark()
     {
         var park = new Park();
         park.Write("config.json", NoSnow);
         var log = park.Play("wait 4", Menu, "keys ctrl+alt+F8", "screen", "keys ctrl+alt+F9", "keys ctrl+alt+F7", "keys ctrl+alt+F5",
-            "keys ctrl+alt+F6", "keys ctrl+alt+F4", "screen", "keys ctrl+alt+F11", "keys ctrl+alt+F12", "screen", Menu, "screen");
+            "keys ctrl+alt+F6", "keys ctrl+alt+F4", "screen", "keys ctrl+alt+F11", "keys ctrl+alt+F12", "screen", Menu, "screen",
+            "scene Hauptmenue", "wait 1", Menu, "keys ctrl+alt+F8", "screen", "keys ctrl+alt+F8", "keys ctrl+alt+F7", "keys ctrl+alt+F7", "screen");
         var screens = Screens(log).Select(s => string.Join("\n", s)).ToArray();
-        Assert.Equal(3, screens.Length);
+        Assert.Equal(5, screens.Length);
+        Assert.Contains(") Schneefall STOPPEN", screens[3]);
+        Assert.Contains(") Modus: Schmelzen gestoppt", screens[4]);
+        Assert.Contains(") Schneefall STARTEN", screens[4]);
+        Assert.Contains("\"Snowing\": false", park.Read("config.json"));
+        Assert.Contains("\"Melting\": false", park.Read("config.json"));
         Assert.Contains(") Modus: Schneefall | Klicks: 0", screens[0]);
         Assert.Contains("Soforttest: 100% Schnee.", log);
         Assert.Contains("SCHMELZEN: True | Deckung 95.5%", log);

@@ -164,12 +164,12 @@ namespace BrameRen {
             // time even on an early return or exception.
             long perfStart = SnowPerformanceMeter.Timestamp();
             try {
-                // Input is handled before the scene check, so hotkeys and the menu respond in any
-                // scene; only the simulation below is limited to the target scene.
-                HandleKeyboard();HandleMenuMouse();InitializeIfNeeded();if(!_inScene)return;
+                // Input and the weather snapshot come before the scene check, so hotkeys and the menu
+                // respond in any scene; only the simulation below is limited to the target scene.
+                HandleKeyboard();HandleMenuMouse();InitializeIfNeeded();
                 _weatherSnowing = _settings.Snowing;
                 _weatherMelting = _settings.Melting;
-                _weatherIntensity = _settings.SnowfallIntensity;
+                _weatherIntensity = _settings.SnowfallIntensity;if(!_inScene)return;
                 // Clouds are requested only while snow visibly falls: initialized, enabled,
                 // snowing, not melting, falling snow on and the cloud option on. This call runs
                 // before the _ready check, so the bridge is told false while initialization is
