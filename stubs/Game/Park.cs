@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's park scene "Altwalder_Kirmes 2", built in code with only what the mods
- * look for: camera, terrain, ground meshes, a flower bed, lamp post, water and wall, the
- * Breakdance and Flipper rides, lamps, a smoke effect and the game's weather controller with its
- * weather menu buttons.
+ * look for: camera, terrain, ground meshes, a flower bed, lamp post, water, wall, a deeply nested
+ * platform, the Breakdance and Flipper rides, lamps, a smoke effect and the game's weather
+ * controller with its weather menu buttons.
  */
 using Il2Cpp;
 using UnityEngine;
@@ -38,6 +38,10 @@ internal static class Park
         Lamp("Lampe_Licht", lamp.transform, new Vector3(6f, 5.2f, -6f), LightType.Spot, 25f);
         Solid("WaterPlane", null, new Vector3(-30f, -0.3f, 0f), new Vector3(20f, 0.1f, 20f), "wasser");
         Solid("Mauer_Gross", null, new Vector3(0f, 0f, 25f), new Vector3(30f, 8f, 2f), "ziegel_rot");
+        // An imported stand's platform ten levels deep, which no ground rule takes on its own.
+        Transform stand = null;
+        foreach (var level in new[] { "Festzelt_Import", "Zelt", "Modell", "Innen", "Gruppe_A", "Mitte", "Aufbau", "Geruest", "Unterbau" }) stand = Node(level, stand, Vector3.zero);
+        Solid("Podest", stand, new Vector3(-14f, 0f, -30f), new Vector3(5f, 2f, 5f), "holz_natur");
         Lamp("Strahler_Buehne", null, new Vector3(-4f, 6f, -4f), LightType.Spot, 40f);
         Lamp("Gluehbirne_Stand", null, new Vector3(3f, 3f, -14f), LightType.Point, 8f);
         AddBreakdance();

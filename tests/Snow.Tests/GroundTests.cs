@@ -55,20 +55,27 @@ public class GroundTests
     }
 
     [Fact]
-    public void Job13_GroundProbe_AimedAtTheBareWaterPlane_GivesItSnowAnIncludeRuleAndAReport()
+    public void Job13_GroundProbe_AimedAtBareMeshes_GivesThemSnowAnIncludeRuleAndAReport_ADeepPlatformKeepsItNextSession()
     {
         var park = new Park();
         var log = park.Play("wait 4", "keys ctrl+alt+F9", "objects [DynamicSnow] GPU Skin WaterPlane",
-            "camera -30 4 -8 0 30", "keys ctrl+alt+F4", "wait 1", "objects [DynamicSnow] GPU Skin WaterPlane");
+            "camera -30 4 -8 0 30", "keys ctrl+alt+F4", "wait 1", "objects [DynamicSnow] GPU Skin WaterPlane",
+            "camera -14 5 -32 0 60", "keys ctrl+alt+F4", "wait 1");
         var parts = log.Split("Boden aufgenommen: WaterPlane");
         Assert.Equal(2, parts.Length);
         Assert.DoesNotContain("GPU Skin WaterPlane", parts[0]);
         Assert.Contains("WaterPlane/[DynamicSnow] GPU Skin WaterPlane | active=True | renderer=on | material=[DynamicSnow] Coat_Ground _SnowCoverage=1.000", parts[1]);
-        Assert.Contains("waterplane", Lines(park.Read("ground_include.txt")).Select(l => l.Trim()));
+        Assert.Contains("Boden aufgenommen: Podest", parts[1]);
+        const string platform = "Festzelt_Import/Zelt/Modell/Innen/Gruppe_A/Mitte/Aufbau/Geruest/Unterbau/Podest";
+        var include = Lines(park.Read("ground_include.txt")).Select(l => l.Trim());
+        Assert.Contains("waterplane", include);
+        Assert.Contains("zelt/modell/innen/gruppe_a/mitte/aufbau/geruest/unterbau/podest", include);
         var report = park.Read("ground_probe.txt");
-        Assert.Contains("BLICK-Treffer: WaterPlane", report);
-        Assert.Contains("Bester Kandidat: WaterPlane", report);
+        Assert.Contains("BLICK-Treffer: " + platform, report);
+        Assert.Contains("Bester Kandidat: " + platform, report);
         Assert.Contains("Ergebnis: NEU beschneit", report);
+        // The platform lies ten levels deep; its include rule must still match the next session's scan.
+        Assert.Contains(platform + "/[DynamicSnow] GPU Skin Podest | active=True", park.Play("wait 4", "objects [DynamicSnow] GPU Skin Podest"));
     }
 
     [Theory]

@@ -176,7 +176,7 @@ namespace BrameRen
             catch
             {
                 var fallback = _terrain.SampleHeight(new Vector3(x, origin.y, z));
-                return fallback;
+                return origin.y + fallback;
             }
         }
 

@@ -156,6 +156,10 @@ internal sealed class SnowAssets
             MeshTemplate = new Material(meshTemplate) { name = "DynamicSnow_GPU_Surface" };
             FlakeMaterial = new Material(flakeMaterial) { name = "DynamicSnow_Soft_Flakes" };
             PowderMaterial = new Material(powderMaterial) { name = "DynamicSnow_Powder" };
+            // Materials rebuilt from a shader above served only as templates for these copies.
+            if (FindMaterial("DynamicSnowMesh.mat") == null) UnityEngine.Object.Destroy(meshTemplate);
+            if (FindMaterial("DynamicSnowFlakes.mat") == null) UnityEngine.Object.Destroy(flakeMaterial);
+            if (FindMaterial("DynamicSnowPowder.mat") == null) UnityEngine.Object.Destroy(powderMaterial);
             // Powder settings go onto the copy whether it came from the bundle or was rebuilt
             // above, replacing the rebuilt opacity and feather; HasProperty skips properties the
             // shader lacks.

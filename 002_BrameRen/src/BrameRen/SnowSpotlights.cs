@@ -163,9 +163,9 @@ internal sealed class SnowSpotlights
 
         _lightSearching = false;
         ScannedLights = _lightCache.Count;
-        // When the cache is older than 90 seconds and every cached light has been destroyed, it is
-        // marked stale so the next search rebuilds it.
-        if (_lightCache.Count > 0 && nowSinceLightCache() > CacheLifetimeSeconds && !AnyLiveCachedLight())
+        // When the cache is older than 90 seconds and every cached light has been destroyed, or it
+        // found none, it is marked stale so the next search rebuilds it.
+        if (nowSinceLightCache() > CacheLifetimeSeconds && !AnyLiveCachedLight())
             _lightCacheReady = false;
 
         for (int i = 0; i < _emitters.Count; i++)

@@ -743,7 +743,7 @@ internal sealed class SnowSurface
                 // Skips terrains whose X/Z footprint does not contain the probe point.
                 if (probe.x < pos.x || probe.x > pos.x + size.x || probe.z < pos.z || probe.z > pos.z + size.z) continue;
                 float sampled = terrain.SampleHeight(probe);
-                float worldHeight = sampled;
+                float worldHeight = pos.y + sampled;
                 try
                 {
                     // Normalised 0..1 position across the terrain; the Max keeps a zero-size
@@ -807,7 +807,8 @@ internal sealed class SnowSurface
                 {
                     result = "Boden aufgenommen: " + best.name;
                     report.Add("Ergebnis: NEU beschneit; Sichtkontrolle erforderlich");
-                    string lowerPath = path.ToLowerInvariant();
+                    // The rule keeps the nine levels the scan matches against, not the report's twelve.
+                    string lowerPath = HierarchyPath(best.transform, 9).ToLowerInvariant();
                     string includeFile = Path.Combine(SnowSettings.Folder, "ground_include.txt");
                     // The path is appended only when no existing rule already matches it, so the
                     // file does not grow duplicate lines.
