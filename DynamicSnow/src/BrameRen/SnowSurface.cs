@@ -236,7 +236,7 @@ internal sealed class SnowSurface
     private void ScanGround()
     {
         if (_ground is null) return;
-        int bound = 0; int skipped = 0; int probes = 0;
+        int bound = 0; int skipped = 0; int reportRows = 0;
         _surfaceScans++;
         _terrainCount = UnityEngine.Object.FindObjectsOfType<Terrain>(true).Length;
         var report = new StringBuilder();
@@ -320,25 +320,25 @@ internal sealed class SnowSurface
             // Tree-named meshes count as decoration only when they are not flower beds, so a bed
             // named like a tree pit still passes. Names with light, sign, door or gondola words
             // never pass.
-            bool decorationPath = (plantDecorationName && !flowerBed) || HasAny(name, "light", "lamp", "led", "schild",
+            bool decorationName = (plantDecorationName && !flowerBed) || HasAny(name, "light", "lamp", "led", "schild",
                 "sign", "window", "fenster", "tür", "door", "banner", "logo", "advert", "speaker", "bush", "gondel", "gondola");
             // Three shape tests: wide and flat (under 1.65 tall and at least 4 by 4), very thin
             // (under 0.38 tall and at least 2 by 2), or a ground word with height under 10 and at
             // least 2 by 2.
             bool wideFlat = b.size.y < 1.65f && b.size.x >= 4.0f && b.size.z >= 4.0f;
-            bool tallThinPlantBed = b.size.y < 0.38f && b.size.x >= 2f && b.size.z >= 2f;
+            bool thinFlat = b.size.y < 0.38f && b.size.x >= 2f && b.size.z >= 2f;
             bool semanticFlat = semanticGround && b.size.y < 10.0f && b.size.x >= 2f && b.size.z >= 2f;
-            bool globalAtmosphere = HasAny(path, "/backgroundmountains/", "/waterplane", "/water_", "/ocean", "/skylinebase") || HasAny(name, "waterplane", "oceanmesh", "skylinebase");
+            bool waterOrBackground = HasAny(path, "/backgroundmountains/", "/waterplane", "/water_", "/ocean", "/skylinebase") || HasAny(name, "waterplane", "oceanmesh", "skylinebase");
             // A candidate needs every veto clear and at least one reason to accept; an include
             // rule accepts any shape but cannot override the exclude, water or decoration checks.
-            bool candidate = !denied && !globalAtmosphere && !decorationPath && !RejectDecoration(f.transform) &&
-                             (allowed || wideFlat || tallThinPlantBed || semanticFlat || flowerBed);
+            bool candidate = !denied && !waterOrBackground && !decorationName && !RejectDecoration(f.transform) &&
+                             (allowed || wideFlat || thinFlat || semanticFlat || flowerBed);
             // The reason follows the same precedence as the checks, so the report shows the first
             // rule that decided; an excluded mesh that is also wide and flat, for example, reads
             // exclude.txt.
-            string reason = denied ? "exclude.txt" : globalAtmosphere ? "Wasser/Hintergrund" : decorationPath ? "deko" : allowed ? "include.txt" :
+            string reason = denied ? "exclude.txt" : waterOrBackground ? "Wasser/Hintergrund" : decorationName ? "deko" : allowed ? "include.txt" :
                 flowerBed ? "Pflanzbeet" : semanticFlat ? "Name/Material" : wideFlat ? "breit/flach" :
-                tallThinPlantBed ? "schmal/flach" : "keine sichere Bodenform";
+                thinFlat ? "schmal/flach" : "keine sichere Bodenform";
             int vertices = f.sharedMesh.vertexCount;
             // Uses the same 600000-vertex limit as Attach, checked here so the report and the
             // missing list can name it.
@@ -346,7 +346,7 @@ internal sealed class SnowSurface
             if (oversizedMesh && candidate) reason = "Sicherheitslimit Mesh > 600000 Vertices";
             // Only the first 2800 meshes are written as rows, but street meshes are always
             // written; the counter only advances while reports are being written.
-            if (writeLargeGroundReport && (probes++ < 2800 || path.Contains("streetmap/streets")))
+            if (writeLargeGroundReport && (reportRows++ < 2800 || path.Contains("streetmap/streets")))
                 report.AppendLine((candidate && !oversizedMesh ? "JA" : "NEIN") + "\t" + reason + "\t" + path.Replace('\t', ' ') + "\t" + materials.Replace('\t', ' ') + "\t" + Dimensions(b) + "\t" + vertices);
             if (path.Contains("streetmap/streets"))
                 terrainReport.AppendLine("Strassenmesh=" + path + " | Material=" + materials + " | Groesse=" + Dimensions(b) + " | Vertices=" + vertices + " | Schneekandidat=" + candidate + " | Max600k=" + !oversizedMesh);
@@ -491,25 +491,25 @@ internal sealed class SnowSurface
         if (CrossCount == 6 || Time.unscaledTime < _retryCrossAt) return;
         _retryCrossAt = Time.unscaledTime + 6f;
         var all = ride.Plate.GetComponentsInChildren<MeshFilter>(true);
-        for (int raw = 0; raw < 6; raw++)
+        for (int cross = 0; cross < 6; cross++)
         {
-            if (_crosses[raw] is not null && _crosses[raw]!.Skins.Count > 0) continue;
-            string baseName = "Kreuz." + raw.ToString("000");
-            var coat = NewCoat("Kreuz_" + raw.ToString("000"), ride.Crosses[raw], minimumFacing: 0.30f, grain: 0.17f);
+            if (_crosses[cross] is not null && _crosses[cross]!.Skins.Count > 0) continue;
+            string baseName = "Kreuz." + cross.ToString("000");
+            var coat = NewCoat("Kreuz_" + cross.ToString("000"), ride.Crosses[cross], minimumFacing: 0.30f, grain: 0.17f);
             int count = 0;
             foreach (var f in all)
             {
                 if (f == null || f.sharedMesh == null) continue;
-                var obj = f.name;
+                var name = f.name;
                 if (IsOwnOrChild(f.transform)) continue;
-                if (!(obj.Equals(baseName, StringComparison.OrdinalIgnoreCase) ||
-                      obj.StartsWith(baseName + "_LOD", StringComparison.OrdinalIgnoreCase))) continue;
+                if (!(name.Equals(baseName, StringComparison.OrdinalIgnoreCase) ||
+                      name.StartsWith(baseName + "_LOD", StringComparison.OrdinalIgnoreCase))) continue;
                 if (RejectDecoration(f.transform)) continue;
                 if (Attach(coat, f)) count++;
             }
             // The slot stays empty when nothing matched, so the next retry tries that cross again
             // with a fresh material.
-            if (count > 0) _crosses[raw] = coat; else UnityEngine.Object.Destroy(coat.Material!);
+            if (count > 0) _crosses[cross] = coat; else UnityEngine.Object.Destroy(coat.Material!);
         }
         MelonLogger.Msg("[DynamicSnow] Kreuz-Schnee: " + CrossCount + "/6 Kreuze, " + CrossMeshCount + " Original-Meshes inklusive LODs.");
     }
@@ -752,7 +752,7 @@ internal sealed class SnowSurface
                     float nz = Mathf.Clamp01((probe.z - pos.z) / Mathf.Max(0.0001f, size.z));
                     worldHeight = pos.y + terrain.terrainData.GetInterpolatedHeight(nx, nz);
                 }
-                catch (Exception examplar) { report.Add("GetInterpolatedHeight Fehler: " + examplar.Message); }
+                catch (Exception ex) { report.Add("GetInterpolatedHeight Fehler: " + ex.Message); }
                 report.Add("TERRAIN: " + terrain.name + " | SampleHeight=" + sampled.ToString("F2") + " | TerrainData Welt-Hoehe=" + worldHeight.ToString("F2") + " | Fuss-Abstand=" + Mathf.Abs(worldHeight - probe.y).ToString("F2") + "m");
             }
             MeshFilter? best = null; float bestScore = 999999f; int visible = 0;
@@ -767,8 +767,8 @@ internal sealed class SnowSurface
                 // bounds 0.0..0.4 with a probe at 0.3, for example, give 0.1.
                 float dy = Mathf.Min(Mathf.Abs(b.max.y - probe.y), Mathf.Abs(b.min.y - probe.y));
                 if (dy > 1.5f) continue;
-                string q = candidate.name.ToLowerInvariant();
-                if (q.StartsWith("tree", StringComparison.Ordinal) || HasAny(q, "forest", "baum", "licht", "light", "led", "logo", "schild", "glass", "glas", "lamp", "bulb")) continue;
+                string name = candidate.name.ToLowerInvariant();
+                if (name.StartsWith("tree", StringComparison.Ordinal) || HasAny(name, "forest", "baum", "licht", "light", "led", "logo", "schild", "glass", "glas", "lamp", "bulb")) continue;
                 visible++;
                 bool alreadySnow = _attached.Contains(candidate.GetInstanceID());
                 if (visible <= 18) report.Add("Kandidat: " + HierarchyPath(candidate.transform, 10) + " | dY=" + dy.ToString("F2") + " | " + Dimensions(b) + (alreadySnow ? " | bereits Schnee" : " | neu"));
