@@ -175,8 +175,7 @@ namespace BrameRen
             }
             catch
             {
-                var fallback = _terrain.SampleHeight(new Vector3(x, origin.y, z));
-                return origin.y + fallback;
+                return origin.y + _terrain.SampleHeight(new Vector3(x, origin.y, z));
             }
         }
 
@@ -210,28 +209,28 @@ namespace BrameRen
                     vertices[index] = new Vector3(worldX - minX, worldY + 0.015f, worldZ - minZ);
                 }
             }
-            for (int z = 0; z <= _steps; z++)
             for (int x = 0; x <= _steps; x++)
+            for (int z = 0; z <= _steps; z++)
             {
-                int index = z * vertexRows + x;
+                int index = x * vertexRows + z;
                 // Central differences of neighbouring heights; at the border the neighbour index
                 // is clamped to the vertex itself, so the span is one step instead of two, which
                 // the spacing choice below matches.
-                float left = heights[Mathf.Max(0, z - 1) * vertexRows + x], right = heights[Mathf.Min(_steps, z + 1) * vertexRows + x];
-                float down = heights[z * vertexRows + Mathf.Max(0, x - 1)], up = heights[z * vertexRows + Mathf.Min(_steps, x + 1)];
-                float spacingZ = (z == 0 || z == _steps) ? step : step * 2f;
+                float left = heights[Mathf.Max(0, x - 1) * vertexRows + z], right = heights[Mathf.Min(_steps, x + 1) * vertexRows + z];
+                float down = heights[x * vertexRows + Mathf.Max(0, z - 1)], up = heights[x * vertexRows + Mathf.Min(_steps, z + 1)];
                 float spacingX = (x == 0 || x == _steps) ? step : step * 2f;
+                float spacingZ = (z == 0 || z == _steps) ? step : step * 2f;
                 // Y is fixed at 1 before normalising, so a flat patch gives a normal pointing
                 // straight up.
-                normals[index] = new Vector3((left - right) / spacingZ, 1f, (down - up) / spacingX).normalized;
+                normals[index] = new Vector3((left - right) / spacingX, 1f, (down - up) / spacingZ).normalized;
             }
             int n = 0;
-            for (int z = 0; z < _steps; z++)
             for (int x = 0; x < _steps; x++)
+            for (int z = 0; z < _steps; z++)
             {
                 // Each grid cell becomes two triangles sharing the v10–v01 diagonal.
-                int v00 = z * vertexRows + x;
-                int v10 = (z + 1) * vertexRows + x;
+                int v00 = x * vertexRows + z;
+                int v10 = (x + 1) * vertexRows + z;
                 int v01 = v00 + 1;
                 int v11 = v10 + 1;
                 indices[n++] = v00; indices[n++] = v01; indices[n++] = v10;
