@@ -97,13 +97,13 @@ internal sealed class SnowSpotlights
         const double SliceMilliseconds = 0.55;
         const int MaximumLightsPerSlice = 75;
         const double RefreshSeconds = 6.0;
-        const double EmptyCacheSeconds = 9.0;
+        const double FpsRefreshSeconds = 9.0;
         const double CacheLifetimeSeconds = 90.0;
         if (!_lightSearching)
         {
             if (Time.unscaledTime < _nextSearch) return;
             // Mode 0 waits 9 seconds between searches, the other modes 6.
-            _nextSearch = Time.unscaledTime + (_profile == 0 ? (float)EmptyCacheSeconds : (float)RefreshSeconds);
+            _nextSearch = Time.unscaledTime + (_profile == 0 ? (float)FpsRefreshSeconds : (float)RefreshSeconds);
             if (!_lightCacheReady) RefreshLightCache();
 
             _searchPosition = camera.transform.position;
@@ -165,7 +165,7 @@ internal sealed class SnowSpotlights
         ScannedLights = _lightCache.Count;
         // When the cache is older than 90 seconds and every cached light has been destroyed, or it
         // found none, it is marked stale so the next search rebuilds it.
-        if (nowSinceLightCache() > CacheLifetimeSeconds && !AnyLiveCachedLight())
+        if (SecondsSinceLightCache() > CacheLifetimeSeconds && !AnyLiveCachedLight())
             _lightCacheReady = false;
 
         for (int i = 0; i < _emitters.Count; i++)
@@ -183,7 +183,7 @@ internal sealed class SnowSpotlights
         }
     }
 
-    private float nowSinceLightCache() => Time.unscaledTime - _lastCacheRefresh;
+    private float SecondsSinceLightCache() => Time.unscaledTime - _lastCacheRefresh;
     private bool AnyLiveCachedLight()
     {
         foreach (var light in _lightCache) if (light != null) return true;
