@@ -63,7 +63,7 @@ internal sealed class RideSnowDrift
     /// </summary>
     private sealed class Pose
     {
-        internal Transform? T;
+        internal Transform? Tracked;
         internal Quaternion Rotation;
         internal Vector3 Position;
         internal float Motion;
@@ -105,7 +105,7 @@ internal sealed class RideSnowDrift
         if (index < 0 || index >= _crossPoses.Length)
             return PlateMotion;
         var pose = _crossPoses[index];
-        return pose != null && pose.T != null ? pose.Motion : PlateMotion;
+        return pose != null && pose.Tracked != null ? pose.Motion : PlateMotion;
     }
     internal List<Transform> Gondolas => _gondolas;
     internal int FoundCrosses { get; private set; }
@@ -121,7 +121,7 @@ internal sealed class RideSnowDrift
     {
         for (var i = 0; i < _gondolaPoses.Count; i++)
         {
-            if (_gondolaPoses[i].T == t)
+            if (_gondolaPoses[i].Tracked == t)
                 return _gondolaPoses[i].Motion;
         }
         return CurrentMotion;
@@ -176,7 +176,7 @@ internal sealed class RideSnowDrift
         for (var i = 0; i < _crosses.Length; i++)
         {
             var pose = _crossPoses[i];
-            if (pose == null || pose.T == null)
+            if (pose == null || pose.Tracked == null)
                 continue;
             pose.Motion = Measure(pose, dt, 135f, 18f);
             motion = Mathf.Max(motion, pose.Motion);
@@ -186,7 +186,7 @@ internal sealed class RideSnowDrift
         for (var i = 0; i < _gondolaPoses.Count; i++)
         {
             var pose = _gondolaPoses[i];
-            if (pose.T == null)
+            if (pose.Tracked == null)
                 continue;
             // Gondolas use smaller scales than the arms, so slower movement is enough for them to
             // reach full motion.
@@ -254,7 +254,7 @@ internal sealed class RideSnowDrift
                 slot = 6 + ((PuffEvents * 7 + _pulseSequence) % Math.Max(1, _gondolaPoses.Count));
             // A missing arm or destroyed gondola gives no target, and that interval passes without
             // a puff.
-            Transform? target = slot < 6 ? _crosses[slot] : (slot - 6 < _gondolaPoses.Count ? _gondolaPoses[slot - 6].T : null);
+            Transform? target = slot < 6 ? _crosses[slot] : (slot - 6 < _gondolaPoses.Count ? _gondolaPoses[slot - 6].Tracked : null);
             if (target != null && slot < _emitters.Count && slot < _emitterRoots.Count)
             {
                 try
@@ -283,9 +283,9 @@ internal sealed class RideSnowDrift
                     // Opacity follows the snow left on the chosen source, and the 0.2 bonus keeps
                     // a faint puff on nearly bare parts. Example: visibility 1 and amount 0.5 give
                     // a floor of 0.415, so 30% snow gives an alpha of about 0.21.
-                    var sourcePercent = useCrossOnly ? _crossSnowRemaining : usePlateOnly ? _plateSnowRemaining : _gondolaSnowRemaining;
+                    var sourceSnow = useCrossOnly ? _crossSnowRemaining : usePlateOnly ? _plateSnowRemaining : _gondolaSnowRemaining;
                     var pulseFloor = Mathf.Clamp(0.13f + 0.22f * visibility + 0.13f * amount, 0f, 0.88f);
-                    var alpha = pulseFloor * Mathf.Clamp01(sourcePercent + 0.2f);
+                    var alpha = pulseFloor * Mathf.Clamp01(sourceSnow + 0.2f);
                     main.startColor = new Color(0.91f, 0.96f, 1f, alpha);
                     // Kleiner Durchmesser, aber deutlich breitere Aktivitaetszone.
                     var shape = emitter.shape;
@@ -316,14 +316,14 @@ internal sealed class RideSnowDrift
 
     /// <summary>
     /// Returns 0–1 motion since the previous call and stores the current pose as the next baseline.
-    /// T must be non-null.
+    /// Tracked must be non-null.
     /// </summary>
     private static float Measure(Pose pose, float dt, float degScale, float moveScale)
     {
-        var angular = Quaternion.Angle(pose.Rotation, pose.T!.rotation) / dt;
-        var velocity = Vector3.Distance(pose.Position, pose.T.position) / dt;
-        pose.Rotation = pose.T.rotation;
-        pose.Position = pose.T.position;
+        var angular = Quaternion.Angle(pose.Rotation, pose.Tracked!.rotation) / dt;
+        var velocity = Vector3.Distance(pose.Position, pose.Tracked.position) / dt;
+        pose.Rotation = pose.Tracked.rotation;
+        pose.Position = pose.Tracked.position;
         return Mathf.Clamp01(angular / degScale + velocity / moveScale);
     }
 
@@ -338,7 +338,7 @@ internal sealed class RideSnowDrift
         {
             if (!_warningShown)
             {
-                MelonLogger.Warning("[DynamicSnow] Warte auf Platte: ---Ride---/Breakdance/Ride/Breakdance/Empty.001/Platform/Platte/Platte.001");
+                MelonLogger.Warning("[DynamicSnow] Warte auf Platte: " + PlatePath);
                 _warningShown = true;
             }
             return;
@@ -354,7 +354,7 @@ internal sealed class RideSnowDrift
             _crosses[i] = t;
             if (t != null)
             {
-                _crossPoses[i] = new Pose { T = t, Rotation = t.rotation, Position = t.position };
+                _crossPoses[i] = new Pose { Tracked = t, Rotation = t.rotation, Position = t.position };
                 found++;
             }
         }
@@ -385,7 +385,7 @@ internal sealed class RideSnowDrift
                     if (!seenGondolas.Add(key))
                         continue;
                     _gondolas.Add(t);
-                    _gondolaPoses.Add(new Pose { T = t, Rotation = t.rotation, Position = t.position });
+                    _gondolaPoses.Add(new Pose { Tracked = t, Rotation = t.rotation, Position = t.position });
                 }
             }
             MelonLogger.Msg("[DynamicSnow] Platte, " + found + "/6 Kreuze, " + _gondolas.Count + " Gondola-Transforms entdeckt (LOD0 bevorzugt).");
