@@ -19,7 +19,7 @@ internal sealed class SnowSettings
     /// under the directory the game was started from.
     /// </summary>
     internal static readonly string Folder = Path.Combine(Environment.CurrentDirectory, "UserData", "DynamicSnow");
-    internal static readonly string FileName = Path.Combine(Folder, "config.json");
+    internal static readonly string FilePath = Path.Combine(Folder, "config.json");
 
     /// <summary>
     /// These initializers also supply the value for any key a JSON file omits, because the
@@ -72,11 +72,11 @@ internal sealed class SnowSettings
         Directory.CreateDirectory(Folder);
         try
         {
-            if (File.Exists(FileName))
+            if (File.Exists(FilePath))
             {
                 // A file holding the JSON literal null yields null here and falls through to the
                 // defaults. Any parse or IO exception is logged and leads to the defaults as well.
-                var loaded = JsonSerializer.Deserialize<SnowSettings>(File.ReadAllText(FileName));
+                var loaded = JsonSerializer.Deserialize<SnowSettings>(File.ReadAllText(FilePath));
                 if (loaded != null) { loaded.Sanitize(); return loaded; }
             }
         }
@@ -130,7 +130,7 @@ internal sealed class SnowSettings
         try
         {
             Directory.CreateDirectory(Folder);
-            File.WriteAllText(FileName, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex) { MelonLogger.Warning("[DynamicSnow] Config speichern: " + ex.Message); }
     }
