@@ -127,7 +127,7 @@ namespace BrameRen {
             // waiting for an interval.
             _forceSurfaceRefresh = true;
             _mode = _settings.Melting ? "Schmelzen" : _settings.Snowing ? "Schneefall" : "Pause";
-            _status = _inScene ? "Kirmes wird geladen ..." : "Warte auf Altwalder_Kirmes 2";
+            _status = _inScene ? "Kirmes wird geladen ..." : "Warte auf " + TargetScene;
         }
         /// <summary>
         /// Called every frame from OnUpdate and returns early until the target scene is active,
@@ -617,9 +617,9 @@ namespace BrameRen {
                 GUI.depth=-5000;
                 // The panel sits 480 px from the right edge but never closer than 12 px to the
                 // left; x is 14 px inside it, the same value HandleMenuMouse computes.
-                float left=Mathf.Max(12f,Screen.width-480f),y=ButtonY;
+                float left=Mathf.Max(12f,Screen.width-480f);
                 GUI.Box(new Rect(left,42f,465f,810f),"DYNAMIC SNOW v0.5.7 – SCHNEE + WOLKEN");
-                float x=left+14f;y=70f;
+                float x=left+14f,y=70f;
                 GUI.Label(new Rect(x,y,440,22),"Status: "+_status);y+=23f;
                 GUI.Label(new Rect(x,y,440,22),"Shader: "+(_assets==null?"Nicht geladen":_assets.State));y+=23f;
                 GUI.Label(new Rect(x,y,440,22),"Modus: "+_mode+" | Klicks: "+_uiActions);y+=24f;
