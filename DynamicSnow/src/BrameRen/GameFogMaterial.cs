@@ -12,7 +12,7 @@ using MelonLoader;
 
 namespace BrameRen;
 /// <summary>
-/// v0.3.5 – verwendet nach Moeglichkeit das tatsaechliche Nebel-/Rauch-Partikelmaterial aus der aktuellen Szene.
+/// Verwendet nach Moeglichkeit das tatsaechliche Nebel-/Rauch-Partikelmaterial aus der aktuellen Szene.
 /// Wird kein geeignetes Spielmaterial gefunden, bleibt der eigene Fallback aktiv.
 /// </summary>
 internal static class GameFogMaterial
