@@ -109,12 +109,12 @@ public sealed class PinballSnow : MelonMod
         GameObject plate = GameObject.Find(PlatePath);
         if (plate == null) return;
         // Remembers the count so the summary is logged only when this search added something.
-        int early = parts.Count;
+        int before = parts.Count;
         AddPart(surface, plate.transform, true);
-        Transform arm = plate.transform.Find("Gondeln");
-        if (arm != null) for (int i = 0; i < 12; i++)
-            AddPart(surface, arm.Find("gondel." + i.ToString("000")), false);
-        if (parts.Count != early)
+        Transform gondolas = plate.transform.Find("Gondeln");
+        if (gondolas != null) for (int i = 0; i < 12; i++)
+            AddPart(surface, gondolas.Find("gondel." + i.ToString("000")), false);
+        if (parts.Count != before)
             MelonLogger.Msg($"[Pinball-Schnee] Platte={parts.Exists(p => p.Plate)}, Gondeln={parts.Count(p => !p.Plate)}/12");
     }
 
@@ -161,12 +161,12 @@ public sealed class PinballSnow : MelonMod
         try
         {
             // A surface without assets is no longer active.
-            if (assets.GetValue(__instance) == null) return; // surface is no longer active
+            if (assets.GetValue(__instance) == null) return;
             if (owner != __instance) return;
             if (Time.unscaledTime >= nextSearch) Bind(__instance);
             // The time since the previous call is used to turn pose changes into a rate; samples
             // of zero or of a second or more give no motion.
-            float now = Time.unscaledTime, laps = now - lastSample; lastSample = now;
+            float now = Time.unscaledTime, elapsed = now - lastSample; lastSample = now;
             bool ride = enabled && (bool)options["EnableRideDrift"].GetValue(settings);
             float plateLoss = Percent(settings, "PlateLossPercent");
             float gondolaLoss = Percent(settings, "GondolaLossPercent");
@@ -177,9 +177,9 @@ public sealed class PinballSnow : MelonMod
                 // Rotation is scaled by 145 degrees for the plate and 85 for a gondola, and
                 // movement by 20 or 5.5 units. A gondola that moved 0.055 units in 0.02 seconds
                 // gives 0.01 / 0.02 = 0.5.
-                part.Motion = laps > 0f && laps < 1f ? Mathf.Clamp01((
+                part.Motion = elapsed > 0f && elapsed < 1f ? Mathf.Clamp01((
                     Quaternion.Angle(r, part.Rotation) / (part.Plate ? 145f : 85f) +
-                    Vector3.Distance(p, part.Position) / (part.Plate ? 20f : 5.5f)) / laps) : 0f;
+                    Vector3.Distance(p, part.Position) / (part.Plate ? 20f : 5.5f)) / elapsed) : 0f;
                 part.Position = p; part.Rotation = r;
                 float loss = part.Plate ? plateLoss : gondolaLoss;
                 // Only the plate counts tilt: sine of its angle from vertical, so a 30 degree tilt
@@ -216,8 +216,8 @@ public sealed class PinballSnow : MelonMod
     private static void Emit(object surface, object settings, float now)
     {
         float amount = Mathf.Clamp01(Percent(settings, "PowderAmountPercent"));
-        float show = Percent(settings, "PowderVisibilityPercent");
-        if (amount <= 0f || show <= 0f) return;
+        float visibility = Percent(settings, "PowderVisibilityPercent");
+        if (amount <= 0f || visibility <= 0f) return;
         for (int step = 0; step < parts.Count; step++)
         {
             int index = (nextPart + step) % parts.Count;
@@ -256,7 +256,7 @@ public sealed class PinballSnow : MelonMod
             powderRoot.transform.position = origin + part.Root.up * .35f;
             powderRoot.transform.rotation = Quaternion.LookRotation(dir, part.Root.up);
             ParticleSystem.MainModule m = powder.main;
-            m.startColor = new Color(.91f, .96f, 1f, Mathf.Clamp01(.45f * show));
+            m.startColor = new Color(.91f, .96f, 1f, Mathf.Clamp01(.45f * visibility));
             m.startSize = Mathf.Lerp(.48f, 3.6f, Percent(settings, "PowderSizePercent"));
             m.startLifetime = Mathf.Lerp(.19f, .85f, Percent(settings, "PowderDurationPercent"));
             m.startSpeed = Mathf.Lerp(.11f, .55f, Percent(settings, "PowderWidthPercent"));
