@@ -425,12 +425,10 @@ namespace BrameRen {
                     r=new Rect(left,397f,426f,30f);if(r.Contains(pointer)){PointerAction(12);return;}
                     r=new Rect(left,441f,426f,30f);if(r.Contains(pointer)){PointerAction(14);return;}
                 } else if(_crossPage){
-                    {
                     // Either cross bar starts a drag; the slider is chosen by height, so above y
                     // 440 is slider 11 (bar at 413) and below it is slider 12 (bar at 455).
                     r=new Rect(left,409f,415f,28f);if(r.Contains(pointer)||new Rect(left,451f,415f,28f).Contains(pointer)){_pointerHandledPress=true;_wasDraggingSlider=true;_activeSlider=pointer.y<440f?11:12;SetSliderByPointer(_activeSlider,left,pointer.x);return;}
                     r=new Rect(left,507f,426f,30f);if(r.Contains(pointer)){PointerAction(11);return;}
-                    }
                 } else if(_effectsPage){
                     // Each drag area starts 4 px above its bar (bar at label y+20, e.g. 393+20 =
                     // 413) and is 28 px tall, giving a little vertical tolerance.

@@ -279,7 +279,7 @@ internal sealed class SnowSurface
         {
             // Stops adding once the ground coat holds 1400 skins, keeping the skin count bounded
             // across repeated scans.
-            if ((_ground.Skins.Count >= 1400)) break;
+            if (_ground.Skins.Count >= 1400) break;
             if (f == null || f.gameObject == null || f.sharedMesh == null) continue;
             // Skips skins and their children and meshes already skinned, so a rescan only adds new
             // meshes.
